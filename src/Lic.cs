@@ -131,7 +131,7 @@ static class Lic {
         if (unreachable != null) return unreachable;
 
         if (Field(reply, "status") != "ok")
-            return nt(Field(reply, "message"), "The trial could not be started.");
+            return Or(Field(reply, "message"), "The trial could not be started.");
 
         string trial = Field(reply, "trial");
         string sig   = Field(reply, "signature");
@@ -155,7 +155,7 @@ static class Lic {
         if (unreachable != null) return unreachable;
 
         if (Field(reply, "status") != "ok")
-            return nt(Field(reply, "message"), "The unlock code was not accepted.");
+            return Or(Field(reply, "message"), "The unlock code was not accepted.");
 
         string activation = Field(reply, "activation");
         string sig        = Field(reply, "signature");
@@ -181,7 +181,7 @@ static class Lic {
                                              "signature", Get("Signature")), out unreachable);
         if (unreachable != null) return unreachable;
         if (Field(reply, "status") != "ok")
-            return nt(Field(reply, "message"), "The licence could not be released.");
+            return Or(Field(reply, "message"), "The licence could not be released.");
         Del("Activation");
         Del("Signature");
         return null;
@@ -243,7 +243,7 @@ static class Lic {
         return json.Substring(i, j - i);
     }
 
-    static string nt(string s, string or) { return string.IsNullOrEmpty(s) ? or : s; }
+    static string Or(string s, string fallback) { return string.IsNullOrEmpty(s) ? fallback : s; }
 
     static string Json(string s) {
         return (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
