@@ -169,7 +169,7 @@ class LicenseForm : Form {
             } else {
                 status.ForeColor = Look.Blue;
                 status.Text = "drasaLia is registered. Restart your AI app if it was open.";
-                Show_();
+                ShowState();
             }
         };
         release.Click += (s, e) => {
@@ -180,17 +180,17 @@ class LicenseForm : Form {
             string err = Lic.Release();
             status.ForeColor = err == null ? Look.Blue : Look.Red;
             status.Text = err ?? "The unlock code is released. Register it on your other computer.";
-            Show_();
+            ShowState();
         };
 
         if (!Lic.IsRegistered() && Lic.TrialDaysLeft() < 0) {
             string err = Lic.RequestTrial();
             if (err != null) { status.ForeColor = Look.Red; status.Text = err; }
         }
-        Show_();
+        ShowState();
     }
 
-    void Show_() {
+    void ShowState() {
         bool usable;
         info.Text = Lic.Describe(out usable);
         bool registered = Lic.IsRegistered();
