@@ -78,12 +78,12 @@ static class Look {
         Panel h = new Panel { Location = new Point(0, 0), Size = new Size(width, 76),
                               BackColor = Color.White };
         Image usa = Program.Img("pelvodexusa.png");
-        Image mcp = Program.Img("drasalia-logo.png");
+        Image logo = Program.Img("drasalia-logo.png");
         if (usa != null)
             h.Controls.Add(new PictureBox { Image = usa, SizeMode = PictureBoxSizeMode.Zoom,
                 Location = new Point(14, 12), Size = new Size(188, 52) });
-        if (mcp != null)
-            h.Controls.Add(new PictureBox { Image = mcp, SizeMode = PictureBoxSizeMode.Zoom,
+        if (logo != null)
+            h.Controls.Add(new PictureBox { Image = logo, SizeMode = PictureBoxSizeMode.Zoom,
                 Location = new Point(width - 70, 10), Size = new Size(56, 56) });
         h.Controls.Add(new Label { Text = "drasaLia", Font = new Font("Segoe UI", 15f, FontStyle.Bold),
             ForeColor = Text, AutoSize = false, TextAlign = ContentAlignment.MiddleRight,
