@@ -24,8 +24,7 @@ static class Program {
             switch (cmd) {
                 case "status": {
                     bool usable;
-                    string msg = Lic.Describe(out usable);
-                    Console.WriteLine(msg);
+                    Console.WriteLine(Lic.Describe(out usable));
                     return usable ? 0 : 1;
                 }
                 case "activate": {
